@@ -316,7 +316,7 @@ namespace CyroNex
             out string savedPath, out string captureDirectory, out string reason)
         {
             savedPath = null; captureDirectory = null; reason = null;
-            string key = SaveSystem.GetCharacterPath(FileHelpers.FileSource.Steam, character.Identity.SaveFilename);
+            string key = SaveSystem.GetCharacterPath(FileHelpers.FileSource.Cloud, character.Identity.SaveFilename);
             if (!string.Equals(character.Path, key, StringComparison.Ordinal))
             { reason = "Character Cloud publication did not match its native key."; return false; }
             // The key is read in full twice and both copies must match. Only then is the first
@@ -362,7 +362,7 @@ namespace CyroNex
             savedDirectory = null; captureDirectory = null; reason = null;
             // The world directory is turned into a forward-slash key with no leading slash, to
             // match the form the cloud listing uses.
-            string directory = World.GetSaveDirectory(FileHelpers.FileSource.Steam, world.SaveName)
+            string directory = World.GetSaveDirectory(FileHelpers.FileSource.Cloud, world.SaveName)
                 .Replace('\\', '/').TrimStart('/');
             string prefix = directory.TrimEnd('/') + "/";
             if (!TryEnumerate(out string[] all, out reason)) return false;

@@ -157,8 +157,8 @@ namespace CyroNex
             Squirrel.Initialize(Logger, Config);
             SaveBackupCoordinator.Initialize(Config, message => Logger.LogWarning("[CyroNex/Storage] " + message));
             // Save observers are patched only when diagnostics are on or a backup mode is active.
-            // If patching fails partway, UnpatchSelf removes whatever was applied.
-            if (Squirrel.SaveDiagnosticsEnabled || SaveBackupCoordinator.Mode != SaveBackupMode.Off)
+            // If patching fails partway, UnpatchAll with this instance's Id removes whatever was applied.
+            if (Squirrel.SaveDiagnosticsEnabled || SaveBackupCoordinator.Mode != SaveBackupMode.Disabled)
             {
                 try
                 {
@@ -169,7 +169,7 @@ namespace CyroNex
                 }
                 catch (Exception error)
                 {
-                    try { _nativeSaveDiagnosticsHarmony?.UnpatchSelf(); } catch { }
+                    try { _nativeSaveDiagnosticsHarmony?.UnpatchAll(_nativeSaveDiagnosticsHarmony.Id); } catch { }
                     Logger.LogWarning("Native save diagnostics could not be installed: " + error.GetType().Name);
                 }
             }

@@ -127,7 +127,7 @@ namespace CyroNex
                     // cannot carry over to a later exit.
                     _restartIntentUtcTicks = 0;
                     SaveBackupTrigger trigger = restart
-                        ? SaveBackupTrigger.Restart : SaveBackupTrigger.Quit;
+                        ? SaveBackupTrigger.TordaliaRestart : SaveBackupTrigger.NormalExit;
                     if (!SaveBackupCoordinator.IsEnabledFor(trigger))
                     {
                         Info("Exit trigger=" + trigger
