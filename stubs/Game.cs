@@ -201,7 +201,7 @@ public class World
         foreach (var source in new[] { FileHelpers.FileSource.Local, FileHelpers.FileSource.Cloud })
         {
             var root = Path.GetDirectoryName(GetSaveDirectory(source, "x")).Replace('\\', '/');
-            foreach (var name in FileHelpers.List(source, root).Select(f => Path.GetFileName(Path.GetDirectoryName(f))).Distinct())
+            foreach (var name in FileHelpers.List(source, root).Select(f => Path.GetFileName(Path.GetDirectoryName(f))).Distinct().Order(StringComparer.Ordinal))
             {
                 var world = new World { m_worldName = name, m_fileSource = source };
                 var metadata = FileHelpers.Read(source, GetSaveDirectory(source, name) + "/_main." + world.LatestGeneration() + ".fwl2");
