@@ -55,7 +55,7 @@ namespace BepInEx.Logging
 {
     public enum LogLevel { Error, Warning, Info }
 
-    public interface ILogListener : IDisposable
+    public interface ILogListener
     {
         void LogEvent(string sourceName, LogLevel level, object data);
     }
@@ -81,7 +81,7 @@ namespace BepInEx.Logging
     }
 
     /// <summary>Writes every log line to BepInEx/LogOutput.log, a new file each start.</summary>
-    public sealed class DiskLogListener : ILogListener
+    public sealed class DiskLogListener : ILogListener, IDisposable
     {
         public TextWriter LogWriter { get; private set; }
 

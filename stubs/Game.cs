@@ -54,7 +54,7 @@ public static class FileHelpers
     {
         if (source != FileSource.Cloud) return Directory.Exists(folder) ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories) : Array.Empty<string>();
         var keys = new List<string>();
-        for (int i = 0; i < SteamRemoteStorage.GetFileCount(); i++)
+        for (int i = 0, count = SteamRemoteStorage.GetFileCount(); i < count; i++)
         {
             var key = SteamRemoteStorage.GetFileNameAndSize(i, out _);
             if (key.StartsWith(folder + "/", StringComparison.Ordinal)) keys.Add(key);

@@ -105,7 +105,6 @@ internal sealed class InProcessHost : ILogListener
     }
 
     public void LogEvent(string sourceName, LogLevel level, object data) { lock (Lines) Lines.Add(data?.ToString()); }
-    public void Dispose() { }
 }
 
 [CollectionDefinition("in-process", DisableParallelization = true)]
