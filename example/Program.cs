@@ -17,7 +17,7 @@ static class Program
     {
         if (args.Length == 0 || args[0].StartsWith("-", StringComparison.Ordinal))
         {
-            Console.Error.WriteLine("usage: CyroNex.Example <game folder>   (actions on stdin: start <character> <world> [cloud] [public], esc, keys LeftControl+F8, click <name>, join <player>, wait <seconds>, look, quit)");
+            Console.Error.WriteLine("usage: CyroNex.Example <game folder>   (actions on stdin: start <character> <world> [cloud] [public] [crossplay], esc, keys LeftControl+F8, click <name>, join <player>, wait <seconds>, look, quit)");
             return 2;
         }
         Paths.SetGameRootPath(args[0]);
@@ -68,6 +68,7 @@ static class Program
                 menu.ShowStartGame();
                 menu.m_world = menu.m_worlds.FirstOrDefault(w => w.m_worldName == words[2] && w.m_fileSource == source) ?? menu.CreateWorld(words[2], source);
                 menu.m_publicServerToggle.isOn = words.Contains("public");
+                menu.m_crossplayServerToggle.isOn = words.Contains("crossplay");
                 menu.OnWorldStart();
                 break;
             case "esc":

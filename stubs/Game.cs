@@ -223,9 +223,13 @@ public class ZNetPeer
     public string m_playerName;
 }
 
+/// <summary>Which network a hosted world runs on; PlayFab is crossplay.</summary>
+public enum OnlineBackendType { Steamworks, PlayFab }
+
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
+    public static OnlineBackendType m_onlineBackend;
     public static World World => instance?.m_world;
     internal World m_world;
     internal bool m_openServer;
@@ -364,9 +368,10 @@ public class FejdStartup : MonoBehaviour
         var net = main.AddComponent<ZNet>();
         net.m_world = m_world;
         net.m_openServer = m_publicServerToggle.isOn;
+        ZNet.m_onlineBackend = m_crossplayServerToggle.isOn ? OnlineBackendType.PlayFab : OnlineBackendType.Steamworks;
         Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
         new GameObject("Menu").AddComponent<Menu>();
-        Console.WriteLine("World " + m_world.m_name + " started with character " + m_selectedProfile.GetName() + " (" + m_world.m_fileSource + (net.m_openServer ? ", public server" : "") + ").");
+        Console.WriteLine("World " + m_world.m_name + " started with character " + m_selectedProfile.GetName() + " (" + m_world.m_fileSource + (net.m_openServer ? ", public server" : "") + (m_crossplayServerToggle.isOn ? ", crossplay" : "") + ").");
         instance = null;
         Destroy(gameObject);
     }

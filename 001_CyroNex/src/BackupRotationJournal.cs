@@ -156,6 +156,7 @@ internal static class BackupRotationJournal
             return false;
         }
 
+        string createdTransactionPath = null;
         try
         {
             string identity = lease.IdentityDirectory;
@@ -188,6 +189,7 @@ internal static class BackupRotationJournal
             }
 
             Directory.CreateDirectory(transactionPath);
+            createdTransactionPath = transactionPath;
 
             string tempJournal = Path.Combine(transactionPath, "prepared.journal.tmp");
             string journal = Path.Combine(transactionPath, JournalFilename);
@@ -243,6 +245,15 @@ internal static class BackupRotationJournal
         catch (NotSupportedException)
         {
             failureReason = "Backup transaction storage is unsupported.";
+        }
+        finally
+        {
+            // A transaction folder left without its journal would block every later rotation,
+            // so the one created here is removed again when the prepare fails.
+            if (state == null && createdTransactionPath != null)
+            {
+                try { Directory.Delete(createdTransactionPath, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            }
         }
 
         return false;

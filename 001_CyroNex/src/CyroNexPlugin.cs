@@ -664,8 +664,8 @@ namespace CyroNex
                     marker.WorldName = Convert.ToString(GetMember(world, "m_name"), CultureInfo.InvariantCulture);
                     marker.WorldUid = Convert.ToString(GetMember(world, "m_uid"), CultureInfo.InvariantCulture);
                     marker.RestoreHostedSession = _resumeHostedSession.Value;
-                    // Public status is read from ZNet. CrossplayServer is always recorded as
-                    // false.
+                    // Public status is read from ZNet; crossplay is on when ZNet's online
+                    // backend is PlayFab.
                     TryCaptureHostedSettings(marker);
                 }
                 else if (_autoReconnectRemoteServer.Value)
@@ -969,9 +969,9 @@ namespace CyroNex
             if (instance == null) return null;
             var worlds = GetMember(instance, "m_worlds") as IEnumerable;
             if (worlds == null) return null;
-            // Each world is tested by UID, then by name. The first world in list order that
-            // matches either is returned, so a same-named world listed earlier wins over a UID
-            // match listed later.
+            // A world with the same UID wins wherever it is listed; otherwise the first world in
+            // list order with the same name is returned.
+            World byName = null;
             foreach (var item in worlds)
             {
                 var world = item as World;
@@ -979,9 +979,9 @@ namespace CyroNex
                 var worldName = Convert.ToString(GetMember(world, "m_name"), CultureInfo.InvariantCulture);
                 var worldUid = Convert.ToString(GetMember(world, "m_uid"), CultureInfo.InvariantCulture);
                 if (!string.IsNullOrEmpty(uid) && string.Equals(uid, worldUid, StringComparison.Ordinal)) return world;
-                if (!string.IsNullOrEmpty(name) && string.Equals(name, worldName, StringComparison.Ordinal)) return world;
+                if (byName == null && !string.IsNullOrEmpty(name) && string.Equals(name, worldName, StringComparison.Ordinal)) byName = world;
             }
-            return null;
+            return byName;
         }
 
 
@@ -1000,12 +1000,12 @@ namespace CyroNex
             try { return method?.Invoke(game, null); } catch { return null; }
         }
         /// <summary>
-        /// Subtracts one from the peer connection count, so a single connection counts as zero and
-        /// only a second one blocks the restart. If ZNet is missing, GetPeerConnections is not
-        /// found or the call throws, the result is 0 and the restart is allowed.
+        /// The host's peer connections are the other players only, so each one counts. If ZNet is
+        /// missing, GetPeerConnections is not found or the call throws, the result is 0 and the
+        /// restart is allowed.
         /// </summary>
-        private int GetConnectedPeerCount() { var z = ZNet.instance; if (z == null) return 0; var method = AccessTools.Method(((object)z).GetType(), "GetPeerConnections"); try { var peers = method?.Invoke(z, null) as ICollection; return peers == null ? 0 : Math.Max(0, peers.Count - 1); } catch { return 0; } }
-        private void TryCaptureHostedSettings(ResumeMarker marker) { var zNet = ZNet.instance; if (zNet == null) return; marker.PublicServer = ZNet.IsOpenServer(); marker.CrossplayServer = false; }
+        private int GetConnectedPeerCount() { var z = ZNet.instance; if (z == null) return 0; var method = AccessTools.Method(((object)z).GetType(), "GetPeerConnections"); try { var peers = method?.Invoke(z, null) as ICollection; return peers == null ? 0 : peers.Count; } catch { return 0; } }
+        private void TryCaptureHostedSettings(ResumeMarker marker) { var zNet = ZNet.instance; if (zNet == null) return; marker.PublicServer = ZNet.IsOpenServer(); marker.CrossplayServer = Convert.ToString(GetStaticMember(typeof(ZNet), "m_onlineBackend"), CultureInfo.InvariantCulture) == "PlayFab"; }
         /// <summary>
         /// Does nothing unless the marker asks to restore hosted settings. Each toggle is skipped
         /// if the menu does not have it.

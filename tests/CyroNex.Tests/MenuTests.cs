@@ -48,15 +48,15 @@ public class MenuTests
     }
 
     [Fact]
-    public void TwoOtherPlayersBlockTheRestartUnlessAllowed()
+    public void AnotherPlayerBlocksTheRestartUnlessAllowed()
     {
         var game = new GameFolder().Configure("CountdownSeconds=30");
-        game.Play("start Hero Midgard", "esc", "join Ann", "click CyroNexRestartButton", "click CyroNexRestartButton", "join Bo", "click CyroNexRestartButton", "quit");
+        game.Play("start Hero Midgard", "esc", "click CyroNexRestartButton", "click CyroNexRestartButton", "join Ann", "click CyroNexRestartButton", "quit");
         Assert.Equal(1, Count(game.Log, "Restart queued."));
         Assert.Equal(1, Count(game.Log, "Restart blocked while another player is connected."));
 
         game.Configure("RequireNoOtherPlayers=false");
-        game.Play("start Hero Midgard", "esc", "join Ann", "join Bo", "click CyroNexRestartButton", "quit");
+        game.Play("start Hero Midgard", "esc", "join Ann", "click CyroNexRestartButton", "quit");
         Assert.Contains("Restart queued.", game.Log);
         Assert.DoesNotContain("Restart blocked", game.Log);
     }

@@ -27,15 +27,15 @@ public class RestartTests
     }
 
     [Fact]
-    public void SaveAndRestartRelaunchesThroughSteamIntoTheSameCharacterAndPublicWorld()
+    public void SaveAndRestartRelaunchesThroughSteamIntoTheSameCharacterAndPublicCrossplayWorld()
     {
         var game = new GameFolder().Configure("SteamExecutableOverride=" + Path.Combine(GameFolder.Bin, "steam"), "CountdownSeconds=1");
 
-        var output = game.Play("start Hero Midgard public", "esc", "click CyroNexRestartButton", "wait 1.5");
+        var output = game.Play("start Hero Midgard public crossplay", "esc", "click CyroNexRestartButton", "wait 1.5");
 
         Assert.Matches("Steam: launching app -applaunch 892970 " + game.Root + " --doorstop-enable true --doorstop-target "
             + Path.Combine(game.BepInExDir, "core", "BepInEx.Preloader.dll") + " --tordalia-resume=[0-9a-f]{32}\n", output);
-        Assert.Equal(2, output.Split("World Midgard started with character Hero (Local, public server).").Length - 1);
+        Assert.Equal(2, output.Split("World Midgard started with character Hero (Local, public server, crossplay).").Length - 1);
         Assert.Contains("Restored character profile \"Hero\".", game.Log);
         Assert.False(File.Exists(Path.Combine(game.ConfigDir, "CyroNex.launch")));
         Assert.False(File.Exists(Path.Combine(game.ConfigDir, "CyroNex.resume.active")));
@@ -77,7 +77,7 @@ public class RestartTests
     }
 
     [Fact]
-    public void ResumeTakesTheFirstListedWorldMatchingByNameOrUidAndStopsWhenNoneDoes()
+    public void ResumeTakesTheWorldWithTheSameUidBeforeOneWithTheSameNameAndStopsWhenNoneMatches()
     {
         var game = new GameFolder();
         game.Play("start Hero Alpha", "quit");
@@ -85,9 +85,7 @@ public class RestartTests
         var betaUid = WorldUid(game, "Beta").ToString();
 
         WriteMarker(game, "a", DateTime.UtcNow, "Alpha", betaUid);
-        Assert.Contains("World Alpha started", Resume(game, "a"));
-        WriteMarker(game, "b", DateTime.UtcNow, "Nowhere", betaUid);
-        Assert.Contains("World Beta started", Resume(game, "b"));
+        Assert.Contains("World Beta started", Resume(game, "a"));
         WriteMarker(game, "c", DateTime.UtcNow, "Nowhere", "1");
         Assert.DoesNotContain("started", Resume(game, "c"));
         Assert.Contains("Saved world could not be resolved; stopping at the menu. Name=\"Nowhere\" UID=\"1\".", game.Log);
