@@ -872,7 +872,7 @@ namespace CyroNex
                     yield break;
                 }
 
-                var showStart = AccessTools.Method(((object)startup).GetType(), "ShowStartGame");
+                var showStart = AccessTools.Method(startup.GetType(), "ShowStartGame");
                 if (showStart == null)
                 {
                     Logger.LogWarning("Resume could not find Valheim's world selection method.");
@@ -931,7 +931,7 @@ namespace CyroNex
                 if (!string.Equals(filename, marker.CharacterFileName, StringComparison.OrdinalIgnoreCase)) continue;
                 var fileSource = GetMember(profile, "m_fileSource");
                 if (fileSource == null) return false;
-                var selectMethod = AccessTools.Method(((object)instance).GetType(), "SelectCharacter");
+                var selectMethod = AccessTools.Method(instance.GetType(), "SelectCharacter");
                 if (selectMethod == null) return false;
                 try { selectMethod.Invoke(instance, new object[] { filename, fileSource }); Logger.LogInfo("Restored character profile \"" + filename + "\"."); return true; }
                 catch (Exception error) { Logger.LogWarning("Character resume failed: " + error.Message); return false; }
@@ -954,7 +954,7 @@ namespace CyroNex
             // selected world. OnWorldStart is tried first and StartGame is the fallback.
             SetMember(instance, "m_world", world);
             RestoreHostedSettings(instance, marker);
-            var startMethod = AccessTools.Method(((object)instance).GetType(), "OnWorldStart") ?? AccessTools.Method(((object)instance).GetType(), "StartGame");
+            var startMethod = AccessTools.Method(instance.GetType(), "OnWorldStart") ?? AccessTools.Method(instance.GetType(), "StartGame");
             if (startMethod != null)
             {
                 try { startMethod.Invoke(instance, null); return true; }
@@ -989,14 +989,14 @@ namespace CyroNex
         {
             var zNet = ZNet.instance;
             if (zNet == null) return null;
-            var method = AccessTools.Method(((object)zNet).GetType(), "GetWorldIfIsHost");
+            var method = AccessTools.Method(zNet.GetType(), "GetWorldIfIsHost");
             if (method == null) return null;
             try { return method.Invoke(zNet, null); } catch { return null; }
         }
         private object TryGetCurrentPlayerProfile()
         {
             var game = Game.instance; if (game == null) return null;
-            var method = AccessTools.Method(((object)game).GetType(), "GetPlayerProfile");
+            var method = AccessTools.Method(game.GetType(), "GetPlayerProfile");
             try { return method?.Invoke(game, null); } catch { return null; }
         }
         /// <summary>
@@ -1004,7 +1004,7 @@ namespace CyroNex
         /// missing, GetPeerConnections is not found or the call throws, the result is 0 and the
         /// restart is allowed.
         /// </summary>
-        private int GetConnectedPeerCount() { var z = ZNet.instance; if (z == null) return 0; var method = AccessTools.Method(((object)z).GetType(), "GetPeerConnections"); try { var peers = method?.Invoke(z, null) as ICollection; return peers == null ? 0 : peers.Count; } catch { return 0; } }
+        private int GetConnectedPeerCount() { var z = ZNet.instance; if (z == null) return 0; var method = AccessTools.Method(z.GetType(), "GetPeerConnections"); try { var peers = method?.Invoke(z, null) as ICollection; return peers == null ? 0 : peers.Count; } catch { return 0; } }
         private void TryCaptureHostedSettings(ResumeMarker marker) { var zNet = ZNet.instance; if (zNet == null) return; marker.PublicServer = ZNet.IsOpenServer(); marker.CrossplayServer = Convert.ToString(GetStaticMember(typeof(ZNet), "m_onlineBackend"), CultureInfo.InvariantCulture) == "PlayFab"; }
         /// <summary>
         /// Does nothing unless the marker asks to restore hosted settings. Each toggle is skipped
