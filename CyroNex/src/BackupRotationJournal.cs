@@ -529,9 +529,9 @@ internal static class BackupRotationJournal
                 if (backupExists)
                 {
                     const string structureMarker = "backup-manifest.txt";
-                    string trustedPubPath = Path.Combine(backup, structureMarker);
+                    string trustedManifestPath = Path.Combine(backup, structureMarker);
                     string trustedFiles = Path.Combine(backup, "Files");
-                    if (!File.Exists(trustedPubPath) || !Directory.Exists(trustedFiles))
+                    if (!File.Exists(trustedManifestPath) || !Directory.Exists(trustedFiles))
                     {
                         failureReason = "Installed backup structure is incomplete.";
                         return false;

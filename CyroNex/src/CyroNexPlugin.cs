@@ -181,7 +181,7 @@ namespace CyroNex
             // Runs last in Awake, after config and storage are initialised. The resume itself
             // continues in a coroutine once FejdStartup exists.
             TryPrepareResume();
-            Logger.LogInfo("CyroNex 1.1.0 loaded.");
+            Logger.LogInfo("CyroNex " + PluginVersion + " loaded.");
         }
 
         private void OnApplicationQuit()
@@ -492,12 +492,12 @@ namespace CyroNex
             var parent = useDialogStyle ? sourceText.transform.parent : quitDialog;
             var clone = Instantiate(sourceText.gameObject, parent);
             clone.name = "CyroNexQuitWaitNotice";
-            var text2 = clone.GetComponent<TMP_Text>();
+            var noticeText = clone.GetComponent<TMP_Text>();
             var rect = clone.transform as RectTransform;
             var sourceRect = sourceText.transform as RectTransform;
             // A clone without TMP_Text or RectTransform is destroyed, so no stray object is left
             // in the dialog. The next frame tries again.
-            if (text2 == null || rect == null)
+            if (noticeText == null || rect == null)
             {
                 UnityEngine.Object.Destroy(clone);
                 return;
@@ -517,18 +517,18 @@ namespace CyroNex
                 ? sourceRect.anchoredPosition + new Vector2(0f, -184f)
                 : new Vector2(0f, -146f);
 
-            text2.text = QuitWaitNotice;
-            text2.alignment = TextAlignmentOptions.Center;
-            text2.enableAutoSizing = false;
+            noticeText.text = QuitWaitNotice;
+            noticeText.alignment = TextAlignmentOptions.Center;
+            noticeText.enableAutoSizing = false;
             // Keeps the font between 17 and 20 whatever the source label uses.
-            text2.fontSize = Mathf.Clamp(sourceText.fontSize, 17f, 20f);
-            text2.color = new Color(1.0f, 0.9f, 0.2f, 1f);
-            text2.outlineColor = new Color32(15, 12, 4, 255);
-            text2.outlineWidth = 0.20f;
-            text2.margin = Vector4.zero; text2.raycastTarget = false;
+            noticeText.fontSize = Mathf.Clamp(sourceText.fontSize, 17f, 20f);
+            noticeText.color = new Color(1.0f, 0.9f, 0.2f, 1f);
+            noticeText.outlineColor = new Color32(15, 12, 4, 255);
+            noticeText.outlineWidth = 0.20f;
+            noticeText.margin = Vector4.zero; noticeText.raycastTarget = false;
             clone.SetActive(true);
 
-            _nativeQuitDialogNoticeText = text2;
+            _nativeQuitDialogNoticeText = noticeText;
         }
 
         private void RefreshNativeRestartUi()
@@ -639,14 +639,14 @@ namespace CyroNex
                 LiveSaveBackupService.MarkRestartIntent();
                 Application.Quit();
             }
-            catch (Exception error2)
+            catch (Exception exception)
             {
                 // Undoes the restart intent and the started flag so the player can try again. The
                 // marker and request files written before the failure are left in place.
                 LiveSaveBackupService.ClearRestartIntent();
                 _restartStarted = false;
-                Logger.LogError(error2);
-                ShowNotice("Restart failed: " + error2.Message);
+                Logger.LogError(exception);
+                ShowNotice("Restart failed: " + exception.Message);
             }
         }
 
@@ -1004,7 +1004,7 @@ namespace CyroNex
         /// missing, GetPeerConnections is not found or the call throws, the result is 0 and the
         /// restart is allowed.
         /// </summary>
-        private int GetConnectedPeerCount() { var z = ZNet.instance; if (z == null) return 0; var method = AccessTools.Method(z.GetType(), "GetPeerConnections"); try { var peers = method?.Invoke(z, null) as ICollection; return peers == null ? 0 : peers.Count; } catch { return 0; } }
+        private int GetConnectedPeerCount() { var zNet = ZNet.instance; if (zNet == null) return 0; var method = AccessTools.Method(zNet.GetType(), "GetPeerConnections"); try { var peers = method?.Invoke(zNet, null) as ICollection; return peers == null ? 0 : peers.Count; } catch { return 0; } }
         private void TryCaptureHostedSettings(ResumeMarker marker) { var zNet = ZNet.instance; if (zNet == null) return; marker.PublicServer = ZNet.IsOpenServer(); marker.CrossplayServer = Convert.ToString(GetStaticMember(typeof(ZNet), "m_onlineBackend"), CultureInfo.InvariantCulture) == "PlayFab"; }
         /// <summary>
         /// Does nothing unless the marker asks to restore hosted settings. Each toggle is skipped
